@@ -33,6 +33,7 @@ namespace FgdVal
             sw = null;
             try
             {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 // The log is opened in append mode and in Shift-JIS (932) so earlier reports are
                 // kept and the Japanese messages are encoded.
                 sw = new StreamWriter(args[1], true, Encoding.GetEncoding(932));
