@@ -146,6 +146,7 @@ namespace FgdVal
                 // With this flag, schemaLocation hints in the data file may pull in further
                 // schemas beyond the embedded set.
                 settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
+                settings.XmlResolver = new XmlUrlResolver();
             }
 
             settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;

@@ -88,6 +88,20 @@ namespace FgdVal.Tests
         }
 
         [Fact]
+        public void SchemaLocationHintsLoadOnlyWithFlag()
+        {
+            Write("ext.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"urn:ext\">"
+                + "<xs:element name=\"note\" type=\"xs:int\"/></xs:schema>");
+            string Note(string value) => Write("note.xml", "<e:note xmlns:e=\"urn:ext\" xmlns:xsi=\"http://www.w3.org/2001/"
+                + "XMLSchema-instance\" xsi:schemaLocation=\"urn:ext ext.xsd\">" + value + "</e:note>");
+            string log = Path.Combine(Dir, "l.log");
+            Assert.Equal(1, Run(Note("abc"), log, "0", "0").code);
+            Assert.Equal(2, Run(Note("abc"), log, "0", "1").code);
+            Assert.Contains("not a valid Int32", Log(log));
+            Assert.Equal(0, Run(Note("42"), log, "0", "1").code);
+        }
+
+        [Fact]
         public void ProgressEveryTenThousandLines()
         {
             var sb = new StringBuilder("<Dataset>\n");
