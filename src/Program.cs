@@ -99,10 +99,10 @@ namespace FgdVal
             }
             catch (Exception e)
             {
-                Console.WriteLine(string.Format("Validation aborted.  "
-                    + e.Message));
-                sw.WriteLine(string.Format(" XML妥当性検査 中断しました  (問題箇所の回復・修正措置が必要です） \r\n "
-                    + e.Message));
+                Console.WriteLine(string.Format("Validation aborted.  {0}",
+                    e.Message));
+                sw.WriteLine(string.Format(" XML妥当性検査 中断しました  (問題箇所の回復・修正措置が必要です） \r\n {0}",
+                    e.Message));
                 return -1;
             }
             return 0;

@@ -79,7 +79,7 @@ namespace FgdVal.Tests
         public void AbortAndAppendToLog()
         {
             string log = Path.Combine(Dir, "a.log");
-            var (code, output) = Run(Write("broken.xml", "<Dataset>"), log);
+            var (code, output) = Run(Write("broken.xml", "<a{/>"), log);
             Assert.Equal(255, code);
             Assert.Contains("Validation aborted.", output);
             Assert.Contains("XML妥当性検査 中断しました", Log(log));
