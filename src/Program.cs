@@ -214,21 +214,16 @@ namespace FgdVal
         public static StreamReader getResStream(string resName, bool bsjis)
         {
 
-            System.Reflection.Assembly myAssembly =
-                System.Reflection.Assembly.GetExecutingAssembly();
-            string[] ss = myAssembly.GetManifestResourceNames();
-
+            Assembly myAssembly = Assembly.GetExecutingAssembly();
 
             // Resource names carry the "FgdVal.schema." prefix, so an embedded schema must sit
             // under that namespace path or this returns null.
-            Stream sit = myAssembly.GetManifestResourceStream("FgdVal.schema." + resName);
+            Stream stream = myAssembly.GetManifestResourceStream("FgdVal.schema." + resName);
             // Only the main CDB schema is read as code page 932 (Shift-JIS); the others are read
-            // as UTF-8 (65001).
-            Encoding enc = Encoding.GetEncoding(bsjis? 932: 65001 );
+            // as UTF-8.
+            Encoding enc = bsjis ? Encoding.GetEncoding(932) : Encoding.UTF8;
 
-            StreamReader r = new StreamReader(sit, enc);
-
-            return r;
+            return new StreamReader(stream, enc);
         }
 
 
