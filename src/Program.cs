@@ -177,9 +177,9 @@ namespace FgdVal
 
                 DateTime timeEnd = DateTime.Now;
                 long timeElapsed = timeEnd.Ticks - timeStart.Ticks;
-                // Ticks are 100 ns each, so dividing by 10, 1000 and 1000 gives whole seconds;
+                // Integer division by TicksPerSecond gives whole seconds;
                 // 35,000,000 ticks prints 3.
-                Console.WriteLine(string.Format("XML妥当性検査 完了 " + timeElapsed / 10/1000/1000  +" 秒"));
+                Console.WriteLine("XML妥当性検査 完了 " + timeElapsed / TimeSpan.TicksPerSecond + " 秒");
                 sw.WriteLine(string.Format("{0:D} {0:T} XML妥当性検査 完了 \r\n",
                      timeEnd));
             }
