@@ -58,7 +58,7 @@ namespace FgdVal
             if (args.Length > 3)
             {
                 // Any nonzero value enables schemaLocation processing.
-                bSchemaLocation = (int.Parse(args[3]) == 0) ? false : true;
+                bSchemaLocation = int.Parse(args[3]) != 0;
             }
 
             int rc = pg.DoExec(args[0], schType, bSchemaLocation);
@@ -157,8 +157,7 @@ namespace FgdVal
             using (XmlReader reader = XmlReader.Create(sfn, settings))
             {
                 DateTime timeStart = DateTime.Now;
-                String smess = string.Format("Validation start '{0}' ", sfn);
-                Console.WriteLine(smess);
+                Console.WriteLine(string.Format("Validation start '{0}' ", sfn));
                 sw.WriteLine(string.Format("{0:D} {0:T} XML妥当性検査開始 '{1}' ", timeStart, sfn) );
 
                 IXmlLineInfo lineInfo = (IXmlLineInfo)reader;
